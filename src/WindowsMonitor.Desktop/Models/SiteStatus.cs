@@ -1,0 +1,8 @@
+namespace WindowsMonitor.Desktop.Models;
+
+/// <summary>
+/// Current state of one monitored site.
+/// </summary>
+public class SiteStatus : HttpCheckStatus
+{
+}

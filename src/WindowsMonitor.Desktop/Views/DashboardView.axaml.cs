@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace WindowsMonitor.Desktop.Views;
+
+/// <summary>
+/// The main dashboard view.
+/// </summary>
+public partial class DashboardView : UserControl
+{
+    public DashboardView() => InitializeComponent();
+}

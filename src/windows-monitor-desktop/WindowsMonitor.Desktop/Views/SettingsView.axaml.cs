@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+using WindowsMonitor.Desktop.ViewModels;
+
+namespace WindowsMonitor.Desktop.Views;
+
+public partial class SettingsView : UserControl
+{
+}
