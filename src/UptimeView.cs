@@ -379,14 +379,14 @@ namespace WindowsMonitor.Desktop.Views
                 FontWeight = FontWeight.SemiBold,
                 Margin = new Thickness(0, 0, 0, 4),
             };
-            title.Bind(TextBlock.TextProperty, new Binding("SelectedTitle"));
+            title.Bind(TextBlock.TextProperty, new Binding("IncidentsTitle"));
 
             var description = new TextBlock
             {
                 FontSize = 12,
                 Margin = new Thickness(0, 0, 0, 12),
             };
-            description.Bind(TextBlock.TextProperty, new Binding("SelectedItem.Description") { FallbackValue = "" });
+            description.Bind(TextBlock.TextProperty, new Binding("SelectedItem.LostText") { FallbackValue = "" });
             SetMutedForeground(description);
 
             var noIncidents = new TextBlock { Text = "No downtime or maintenance in this period." };
@@ -406,7 +406,7 @@ namespace WindowsMonitor.Desktop.Views
                 },
             };
             card.Classes.Add("card");
-            card.Bind(Visual.IsVisibleProperty, new Binding("HasSelection"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedItem"));
             return card;
         }
 

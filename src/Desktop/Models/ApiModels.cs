@@ -297,6 +297,9 @@ public class AlertEvent
     };
 
     [JsonIgnore]
+    public string DurationText => UptimeFormat.Duration((int)((ResolvedAt ?? DateTime.UtcNow) - TriggeredAt).TotalSeconds);
+
+    [JsonIgnore]
     public string AcknowledgedText => AcknowledgedAt is not { } at
         ? string.Empty
         : $"Acknowledged by {AcknowledgedBy} at {at.ToLocalTime():g}" +
@@ -492,6 +495,30 @@ public class ServerInfo
     [JsonIgnore]
     public string EndpointsDownText => EndpointsDown == 1 ? "1 endpoint down" : $"{EndpointsDown} endpoints down";
 
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
+
+    [JsonIgnore]
+    public bool HasNotes => !string.IsNullOrWhiteSpace(Notes);
+
+    [JsonPropertyName("address")]
+    public string? Address { get; set; }
+
+    [JsonIgnore]
+    public bool HasAddress => !string.IsNullOrWhiteSpace(Address);
+
+    [JsonPropertyName("pendingUpdates")]
+    public int PendingUpdates { get; set; }
+
+    [JsonIgnore]
+    public bool HasPendingUpdates => PendingUpdates > 0;
+
+    [JsonIgnore]
+    public string PendingUpdatesText => PendingUpdates == 1 ? "1 update" : $"{PendingUpdates} updates";
+
+    [JsonIgnore]
+    public string PendingUpdatesTooltip => PendingUpdates == 1 ? "1 Windows update is pending" : $"{PendingUpdates} Windows updates are pending";
+
     [JsonIgnore]
     public bool HasHostInfo => OsName is not null || AgentVersion is not null;
 
@@ -564,4 +591,80 @@ public class ProcessSnapshot
 
     [JsonPropertyName("processes")]
     public List<ProcessUsage> Processes { get; set; } = new();
+}
+
+public class ServiceStatus
+{
+    [JsonPropertyName("serviceName")]
+    public string ServiceName { get; set; } = string.Empty;
+
+    [JsonPropertyName("displayName")]
+    public string? DisplayName { get; set; }
+
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("startType")]
+    public string? StartType { get; set; }
+
+    [JsonPropertyName("isConfigured")]
+    public bool? IsConfigured { get; set; }
+
+    [JsonPropertyName("changedAt")]
+    public DateTime ChangedAt { get; set; }
+
+    [JsonPropertyName("lastSeenAt")]
+    public DateTime LastSeenAt { get; set; }
+}
+
+public class EventLogEntry
+{
+    [JsonPropertyName("timeCreated")]
+    public DateTime TimeCreated { get; set; }
+
+    [JsonPropertyName("level")]
+    public string Level { get; set; } = string.Empty;
+
+    [JsonPropertyName("source")]
+    public string Source { get; set; } = string.Empty;
+
+    [JsonPropertyName("eventId")]
+    public int EventId { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}
+
+public class CheckInfo
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    // "OK", "Warning" or "Critical"
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+
+    [JsonPropertyName("checkedAt")]
+    public DateTime CheckedAt { get; set; }
+}
+
+public class AggregateData
+{
+    [JsonPropertyName("avgCpuPercent")]
+    public double AvgCpuPercent { get; set; }
+
+    [JsonPropertyName("maxCpuPercent")]
+    public double MaxCpuPercent { get; set; }
+
+    [JsonPropertyName("avgMemoryPercent")]
+    public double AvgMemoryPercent { get; set; }
+
+    [JsonPropertyName("maxMemoryPercent")]
+    public double MaxMemoryPercent { get; set; }
+
+    [JsonPropertyName("sampleCount")]
+    public int SampleCount { get; set; }
 }

@@ -48,12 +48,12 @@ public partial class DashboardView : UserControl
                             Orientation = Orientation.Horizontal,
                             Spacing = 8,
                             Margin = new Thickness(0, 6, 0, 0),
-                            [!Visual.IsVisibleProperty] = new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty },
+                            [!Visual.IsVisibleProperty] = new Binding("HostSummary") { Converter = StringConverters.IsNotNullOrEmpty },
                             Children =
                             {
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("StatusText"),
+                                    [!TextBlock.TextProperty] = new Binding("HostSummary"),
                                     FontSize = 12,
                                     VerticalAlignment = VerticalAlignment.Center,
                                     [!TextBlock.ForegroundProperty] = SecondaryForeground()
@@ -77,11 +77,11 @@ public partial class DashboardView : UserControl
                                     Background = new ImmutableSolidColorBrush(0xFF4FC3F7),
                                     CornerRadius = new CornerRadius(3),
                                     Padding = new Thickness(6, 1, 6, 1),
-                                    [!Visual.IsVisibleProperty] = new Binding("InfoBadgeText") { Converter = StringConverters.IsNotNullOrEmpty },
-                                    [!ToolTip.TipProperty] = new Binding("InfoBadgeToolTip"),
+                                    [!Visual.IsVisibleProperty] = new Binding("ShutdownNoticeText") { Converter = StringConverters.IsNotNullOrEmpty },
+                                    [!ToolTip.TipProperty] = new Binding("ShutdownNoticeTip"),
                                     Child = new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("InfoBadgeText"),
+                                        [!TextBlock.TextProperty] = new Binding("ShutdownNoticeText"),
                                         FontSize = 11,
                                         Foreground = new ImmutableSolidColorBrush(0xFF000000)
                                     }
@@ -112,7 +112,7 @@ public partial class DashboardView : UserControl
                         },
                         new Button
                         {
-                            [!Button.CommandProperty] = new Binding("RefreshCommand"),
+                            [!Button.CommandProperty] = new Binding("RefreshDataCommand"),
                             Margin = new Thickness(8, 0, 0, 0),
                             [ToolTip.TipProperty] = "Refresh",
                             Content = refreshIcon
@@ -159,9 +159,9 @@ public partial class DashboardView : UserControl
                                 {
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("CpuUsage") { StringFormat = "{0:F1}" },
+                                        [!TextBlock.TextProperty] = new Binding("CurrentCpuPercent") { StringFormat = "{0:F1}" },
                                         Classes = { "metric-value" },
-                                        [!TextBlock.ForegroundProperty] = new Binding("CpuUsage")
+                                        [!TextBlock.ForegroundProperty] = new Binding("CurrentCpuPercent")
                                         {
                                             Converter = FindStaticResource("PercentToColorConverter") as IValueConverter
                                         }
@@ -177,14 +177,14 @@ public partial class DashboardView : UserControl
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("CpuPeak") { StringFormat = "Peak {0:F1}%" },
+                                [!TextBlock.TextProperty] = new Binding("CurrentCpuPeakPercent") { StringFormat = "Peak {0:F1}%" },
                                 FontSize = 12,
                                 Margin = new Thickness(0, 4, 0, 0),
                                 [!TextBlock.ForegroundProperty] = SecondaryForeground()
                             },
                             new ProgressBar
                             {
-                                [!RangeBase.ValueProperty] = new Binding("CpuUsage"),
+                                [!RangeBase.ValueProperty] = new Binding("CurrentCpuPercent"),
                                 Maximum = 100,
                                 Height = 6,
                                 Margin = new Thickness(0, 12, 0, 0),
@@ -210,9 +210,9 @@ public partial class DashboardView : UserControl
                                 {
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("MemoryUsage") { StringFormat = "{0:F1}" },
+                                        [!TextBlock.TextProperty] = new Binding("CurrentMemoryPercent") { StringFormat = "{0:F1}" },
                                         Classes = { "metric-value" },
-                                        [!TextBlock.ForegroundProperty] = new Binding("MemoryUsage")
+                                        [!TextBlock.ForegroundProperty] = new Binding("CurrentMemoryPercent")
                                         {
                                             Converter = FindStaticResource("PercentToColorConverter") as IValueConverter
                                         }
@@ -228,21 +228,25 @@ public partial class DashboardView : UserControl
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("MemoryDetails"),
+                                [!TextBlock.TextProperty] = new MultiBinding
+                                {
+                                    StringFormat = "{0} of {1}",
+                                    Bindings = { new Binding("CurrentMemoryUsed"), new Binding("CurrentMemoryTotal") }
+                                },
                                 FontSize = 12,
                                 Margin = new Thickness(0, 4, 0, 0),
                                 [!TextBlock.ForegroundProperty] = SecondaryForeground()
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("MemoryPeak") { StringFormat = "Peak {0:F1}%" },
+                                [!TextBlock.TextProperty] = new Binding("CurrentMemoryPeakPercent") { StringFormat = "Peak {0:F1}%" },
                                 FontSize = 12,
                                 Margin = new Thickness(0, 2, 0, 0),
                                 [!TextBlock.ForegroundProperty] = SecondaryForeground()
                             },
                             new ProgressBar
                             {
-                                [!RangeBase.ValueProperty] = new Binding("MemoryUsage"),
+                                [!RangeBase.ValueProperty] = new Binding("CurrentMemoryPercent"),
                                 Maximum = 100,
                                 Height = 6,
                                 Margin = new Thickness(0, 8, 0, 0),
@@ -262,7 +266,7 @@ public partial class DashboardView : UserControl
                             new TextBlock { Text = "Server", Classes = { "metric-label" } },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("SelectedServer.Name") { FallbackValue = "No server" },
+                                [!TextBlock.TextProperty] = new Binding("SelectedServer.Server.DisplayName") { FallbackValue = "No server" },
                                 FontSize = 18,
                                 FontWeight = FontWeight.SemiBold,
                                 Margin = new Thickness(0, 8, 0, 0)
@@ -274,10 +278,10 @@ public partial class DashboardView : UserControl
                                 Padding = new Thickness(8, 2, 8, 2),
                                 Margin = new Thickness(0, 4, 0, 0),
                                 HorizontalAlignment = HorizontalAlignment.Left,
-                                [!Visual.IsVisibleProperty] = new Binding("SelectedServer.HasTag") { FallbackValue = "False" },
+                                [!Visual.IsVisibleProperty] = new Binding("SelectedServer.Server.HasTags") { FallbackValue = "False" },
                                 Child = new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("SelectedServer.Tag"),
+                                    [!TextBlock.TextProperty] = new Binding("SelectedServer.Server.TagsText"),
                                     FontSize = 14,
                                     FontWeight = FontWeight.SemiBold,
                                     Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
@@ -286,11 +290,11 @@ public partial class DashboardView : UserControl
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("SelectedServer.Description"),
+                                [!TextBlock.TextProperty] = new Binding("SelectedServer.Server.Description"),
                                 FontSize = 12,
                                 TextWrapping = TextWrapping.Wrap,
                                 Margin = new Thickness(0, 4, 0, 0),
-                                [!Visual.IsVisibleProperty] = new Binding("SelectedServer.HasDescription") { FallbackValue = "False" },
+                                [!Visual.IsVisibleProperty] = new Binding("SelectedServer.Server.HasDescription") { FallbackValue = "False" },
                                 [!TextBlock.ForegroundProperty] = SecondaryForeground()
                             },
                             new StackPanel
@@ -303,7 +307,7 @@ public partial class DashboardView : UserControl
                                     {
                                         Width = 10,
                                         Height = 10,
-                                        [!Shape.FillProperty] = new Binding("SelectedServer.IsOnline")
+                                        [!Shape.FillProperty] = new Binding("SelectedServer.Server.IsActive")
                                         {
                                             Converter = FindStaticResource("BoolToColorConverter") as IValueConverter
                                         },
@@ -311,7 +315,7 @@ public partial class DashboardView : UserControl
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("SelectedServer.IsOnline")
+                                        [!TextBlock.TextProperty] = new Binding("SelectedServer.Server.IsActive")
                                         {
                                             Converter = FindStaticResource("BoolToStatusConverter") as IValueConverter,
                                             FallbackValue = "Unknown"
@@ -343,8 +347,8 @@ public partial class DashboardView : UserControl
                     {
                         Height = 200,
                         [!CartesianChart.SeriesProperty] = new Binding("CpuSeries"),
-                        [!CartesianChart.XAxesProperty] = new Binding("XAxes"),
-                        [!CartesianChart.YAxesProperty] = new Binding("PercentYAxes")
+                        [!CartesianChart.XAxesProperty] = new Binding("TimeAxis"),
+                        [!CartesianChart.YAxesProperty] = new Binding("PercentAxis")
                     }
                 }
             }
@@ -367,8 +371,8 @@ public partial class DashboardView : UserControl
                     {
                         Height = 200,
                         [!CartesianChart.SeriesProperty] = new Binding("MemorySeries"),
-                        [!CartesianChart.XAxesProperty] = new Binding("XAxes"),
-                        [!CartesianChart.YAxesProperty] = new Binding("PercentYAxes")
+                        [!CartesianChart.XAxesProperty] = new Binding("TimeAxis"),
+                        [!CartesianChart.YAxesProperty] = new Binding("PercentAxis")
                     }
                 }
             }
@@ -390,21 +394,21 @@ public partial class DashboardView : UserControl
                     new CartesianChart
                     {
                         Height = 200,
-                        [!Visual.IsVisibleProperty] = new Binding("!!NetworkUsages.Count"),
+                        [!Visual.IsVisibleProperty] = new Binding("!!NetworkAdapters.Count"),
                         [!CartesianChart.SeriesProperty] = new Binding("NetworkSeries"),
-                        [!CartesianChart.XAxesProperty] = new Binding("XAxes"),
-                        [!CartesianChart.YAxesProperty] = new Binding("NetworkYAxes")
+                        [!CartesianChart.XAxesProperty] = new Binding("TimeAxis"),
+                        [!CartesianChart.YAxesProperty] = new Binding("ThroughputAxis")
                     },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("NetworkUsages"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("NetworkAdapters"),
                         Margin = new Thickness(0, 12, 0, 0),
                         ItemTemplate = new FuncDataTemplate<NetworkUsage>((_, _) => BuildNetworkUsageItem())
                     },
                     new TextBlock
                     {
                         Text = "No network data (the agent may be older than version 1.5)",
-                        [!Visual.IsVisibleProperty] = new Binding("!NetworkUsages.Count"),
+                        [!Visual.IsVisibleProperty] = new Binding("!NetworkAdapters.Count"),
                         [!TextBlock.ForegroundProperty] = SecondaryForeground(),
                         HorizontalAlignment = HorizontalAlignment.Center
                     }
@@ -462,7 +466,7 @@ public partial class DashboardView : UserControl
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("ProcessSummary"),
+                                        [!TextBlock.TextProperty] = new Binding("ProcessesCaption"),
                                         FontSize = 12,
                                         VerticalAlignment = VerticalAlignment.Center,
                                         [!TextBlock.ForegroundProperty] = SecondaryForeground()
@@ -503,14 +507,14 @@ public partial class DashboardView : UserControl
                                 MaxHeight = 260,
                                 Content = new ItemsControl
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("EventLogErrors"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("RecentEvents"),
                                     ItemTemplate = new FuncDataTemplate<EventLogEntry>((_, _) => BuildEventLogItem())
                                 }
                             },
                             new TextBlock
                             {
                                 Text = "No Critical or Error events in the last 7 days",
-                                [!Visual.IsVisibleProperty] = new Binding("!EventLogErrors.Count"),
+                                [!Visual.IsVisibleProperty] = new Binding("!RecentEvents.Count"),
                                 [!TextBlock.ForegroundProperty] = SecondaryForeground()
                             }
                         }
@@ -522,7 +526,7 @@ public partial class DashboardView : UserControl
         var diskLatencyCard = new Border
         {
             Classes = { "card" },
-            [!Visual.IsVisibleProperty] = new Binding("HasDiskLatency"),
+            [!Visual.IsVisibleProperty] = new Binding("HasDiskIo"),
             Child = new StackPanel
             {
                 Children =
@@ -537,8 +541,8 @@ public partial class DashboardView : UserControl
                     {
                         Height = 180,
                         [!CartesianChart.SeriesProperty] = new Binding("DiskLatencySeries"),
-                        [!CartesianChart.XAxesProperty] = new Binding("XAxes"),
-                        [!CartesianChart.YAxesProperty] = new Binding("DiskLatencyYAxes")
+                        [!CartesianChart.XAxesProperty] = new Binding("TimeAxis"),
+                        [!CartesianChart.YAxesProperty] = new Binding("LatencyAxis")
                     }
                 }
             }
@@ -559,13 +563,13 @@ public partial class DashboardView : UserControl
                     },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Disks"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("DiskMetrics"),
                         ItemTemplate = new FuncDataTemplate<DiskUsage>((_, _) => BuildDiskUsageItem())
                     },
                     new TextBlock
                     {
                         Text = "No disk metrics available",
-                        [!Visual.IsVisibleProperty] = new Binding("!Disks.Count"),
+                        [!Visual.IsVisibleProperty] = new Binding("!DiskMetrics.Count"),
                         [!TextBlock.ForegroundProperty] = SecondaryForeground(),
                         HorizontalAlignment = HorizontalAlignment.Center
                     }
@@ -617,6 +621,243 @@ public partial class DashboardView : UserControl
             }
         };
     }
+
+    private static Control BuildServerItem() => new StackPanel
+    {
+        Children =
+        {
+            new TextBlock { [!TextBlock.TextProperty] = new Binding("Server.DisplayName") },
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("CustomerName"),
+                FontSize = 11,
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            }
+        }
+    };
+
+    private static Control BuildNetworkUsageItem() => new StackPanel
+    {
+        Margin = new Thickness(0, 0, 0, 10),
+        Children =
+        {
+            new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                Children =
+                {
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("AdapterName"), FontWeight = FontWeight.SemiBold },
+                    new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Binding("Summary") }
+                }
+            },
+            new ProgressBar
+            {
+                [!RangeBase.ValueProperty] = new Binding("UtilizationPercent"),
+                Maximum = 100,
+                Height = 4,
+                Margin = new Thickness(0, 4, 0, 0)
+            },
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Details"),
+                FontSize = 11,
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            }
+        }
+    };
+
+    private Control BuildCheckItem() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto"),
+        Margin = new Thickness(0, 0, 0, 6),
+        Children =
+        {
+            new Ellipse
+            {
+                Width = 9,
+                Height = 9,
+                Margin = new Thickness(0, 0, 8, 0),
+                [!Shape.FillProperty] = new Binding("Status") { Converter = FindStaticResource("SeverityToColorConverter") as IValueConverter }
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 1,
+                [!TextBlock.TextProperty] = new Binding("Name"),
+                FontWeight = FontWeight.SemiBold,
+                Margin = new Thickness(0, 0, 12, 0)
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 2,
+                [!TextBlock.TextProperty] = new Binding("Message"),
+                TextWrapping = TextWrapping.Wrap,
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 3,
+                [!TextBlock.TextProperty] = new Binding("CheckedAt") { StringFormat = "{0:HH:mm}" },
+                FontSize = 11,
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            }
+        }
+    };
+
+    private static Control BuildProcessItem() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+        Margin = new Thickness(0, 0, 0, 4),
+        Children =
+        {
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new MultiBinding
+                {
+                    StringFormat = "{0} ({1})",
+                    Bindings = { new Binding("Name"), new Binding("ProcessId") }
+                },
+                TextTrimming = TextTrimming.CharacterEllipsis
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 1,
+                [!TextBlock.TextProperty] = new Binding("CpuPercent") { StringFormat = "{0:F1}%" },
+                Margin = new Thickness(12, 0, 12, 0)
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 2,
+                [!TextBlock.TextProperty] = new Binding("Memory"),
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            }
+        }
+    };
+
+    private Control BuildEventLogItem() => new StackPanel
+    {
+        Margin = new Thickness(0, 0, 0, 8),
+        Children =
+        {
+            new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Level"),
+                        FontWeight = FontWeight.SemiBold,
+                        [!TextBlock.ForegroundProperty] = new Binding("Level") { Converter = FindStaticResource("SeverityToColorConverter") as IValueConverter }
+                    },
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("Source") },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("EventId") { StringFormat = "Event {0}" },
+                        [!TextBlock.ForegroundProperty] = SecondaryForeground()
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("TimeCreated") { StringFormat = "{0:g}" },
+                        [!TextBlock.ForegroundProperty] = SecondaryForeground()
+                    }
+                }
+            },
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Message"),
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap,
+                MaxLines = 3
+            }
+        }
+    };
+
+    private Control BuildDiskUsageItem() => new StackPanel
+    {
+        Margin = new Thickness(0, 0, 0, 12),
+        Children =
+        {
+            new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                Children =
+                {
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("DriveName"), FontWeight = FontWeight.SemiBold },
+                    new TextBlock
+                    {
+                        [Grid.ColumnProperty] = 1,
+                        [!TextBlock.TextProperty] = new Binding("UsagePercent") { StringFormat = "{0:F1}%" },
+                        [!TextBlock.ForegroundProperty] = new Binding("UsagePercent") { Converter = FindStaticResource("PercentToColorConverter") as IValueConverter }
+                    }
+                }
+            },
+            new ProgressBar
+            {
+                [!RangeBase.ValueProperty] = new Binding("UsagePercent"),
+                [!TemplatedControl.ForegroundProperty] = new Binding("UsagePercent") { Converter = FindStaticResource("PercentToColorConverter") as IValueConverter },
+                Maximum = 100,
+                Height = 6,
+                Margin = new Thickness(0, 4, 0, 4)
+            },
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new MultiBinding
+                {
+                    StringFormat = "{0} used of {1} ({2} free)",
+                    Bindings = { new Binding("FormattedUsed"), new Binding("FormattedTotal"), new Binding("FormattedFree") }
+                },
+                FontSize = 12,
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            },
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Forecast"),
+                [!Visual.IsVisibleProperty] = new Binding("Forecast") { Converter = StringConverters.IsNotNullOrEmpty },
+                FontSize = 12
+            },
+            new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("IoSummary"),
+                [!Visual.IsVisibleProperty] = new Binding("HasIo"),
+                FontSize = 12,
+                [!TextBlock.ForegroundProperty] = SecondaryForeground()
+            }
+        }
+    };
+
+    private static Control BuildCertificateItem() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+        Margin = new Thickness(0, 0, 0, 8),
+        Children =
+        {
+            new StackPanel
+            {
+                Children =
+                {
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Subject"),
+                        FontWeight = FontWeight.SemiBold,
+                        TextTrimming = TextTrimming.CharacterEllipsis
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Usage"),
+                        FontSize = 12,
+                        [!TextBlock.ForegroundProperty] = SecondaryForeground()
+                    }
+                }
+            },
+            new TextBlock
+            {
+                [Grid.ColumnProperty] = 1,
+                [!TextBlock.TextProperty] = new Binding("Expiry"),
+                VerticalAlignment = VerticalAlignment.Center
+            }
+        }
+    };
 
     private static IBinding SecondaryForeground() =>
         new DynamicResourceExtension("SystemControlForegroundBaseMediumBrush");

@@ -7,5 +7,5 @@ namespace WindowsMonitor.Desktop.Views;
 /// </summary>
 public partial class DashboardView : UserControl
 {
-    public DashboardView() => InitializeComponent();
+    public DashboardView() => InitializeLayout();
 }

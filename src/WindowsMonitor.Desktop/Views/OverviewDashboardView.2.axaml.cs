@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -86,12 +87,12 @@ public partial class OverviewDashboardView : UserControl
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableTags"),
                                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTag"),
                                         MinWidth = 140,
-                                        [!Visual.IsVisibleProperty] = new Binding("HasTags"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasTagFilter"),
                                         [ToolTip.TipProperty] = "Show only servers with this tag",
                                     },
                                     new Button
                                     {
-                                        [!Button.CommandProperty] = new Binding("RefreshCommand"),
+                                        [!Button.CommandProperty] = new Binding("RefreshAllServersCommand"),
                                         VerticalAlignment = VerticalAlignment.Center,
                                         [ToolTip.TipProperty] = "Refresh all servers",
                                         Content = new StackPanel
@@ -142,7 +143,7 @@ public partial class OverviewDashboardView : UserControl
                     {
                         Classes = { "server-panel-button" },
                         [!Visual.IsVisibleProperty] = new Binding("HasSites"),
-                        [!Button.CommandProperty] = new Binding("OpenSitesCommand"),
+                        [!Button.CommandProperty] = new Binding("NavigateToSitesCommand"),
                         [ToolTip.TipProperty] = "Open Sites",
                         Content = new StackPanel
                         {
@@ -176,7 +177,7 @@ public partial class OverviewDashboardView : UserControl
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("SitesSummary"),
+                                                    [!TextBlock.TextProperty] = new Binding("SitesText"),
                                                     FontSize = 12,
                                                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemControlForegroundBaseMediumBrush"),
                                                 },
@@ -233,7 +234,7 @@ public partial class OverviewDashboardView : UserControl
                     },
                     new Border
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("!Servers.Count"),
+                        [!Visual.IsVisibleProperty] = new Binding("!ServerSummaries.Count"),
                         Classes = { "card" },
                         Padding = new Thickness(32),
                         HorizontalAlignment = HorizontalAlignment.Center,
@@ -269,14 +270,77 @@ public partial class OverviewDashboardView : UserControl
                     },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Servers"),
-                        [!Visual.IsVisibleProperty] = new Binding("Servers.Count"),
-                        ItemTemplate = new FuncDataTemplate<ServerMetricsSummary>((_, _) => BuildServerItem()),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("ServerSummaries"),
+                        [!Visual.IsVisibleProperty] = new Binding("ServerSummaries.Count"),
+                        ItemTemplate = new FuncDataTemplate<ServerMetricsSummary>((_, _) => BuildServerPanelButton()),
                     },
                 }
             }
         };
     }
+
+    private static Control BuildProfileErrorItem() => new Border
+    {
+        Background = Brush.Parse("#44FF0000"),
+        CornerRadius = new CornerRadius(4),
+        Padding = new Thickness(12),
+        Margin = new Thickness(0, 0, 0, 8),
+        Child = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new MultiBinding
+            {
+                StringFormat = "{0}: {1}",
+                Bindings = { new Binding("ProfileName"), new Binding("Message") }
+            },
+            Foreground = Brushes.White,
+            TextWrapping = TextWrapping.Wrap,
+        }
+    };
+
+    private static Control BuildSiteStatusItem() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+        Margin = new Thickness(0, 0, 0, 6),
+        Children =
+        {
+            new Ellipse
+            {
+                Width = 9,
+                Height = 9,
+                Fill = Brush.Parse("#E53935"),
+                Margin = new Thickness(0, 5, 8, 0),
+                VerticalAlignment = VerticalAlignment.Top,
+            },
+            new StackPanel
+            {
+                [Grid.ColumnProperty] = 1,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new MultiBinding
+                        {
+                            StringFormat = "{0} ({1})",
+                            Bindings = { new Binding("Name"), new Binding("CustomerDisplayName") }
+                        },
+                        FontWeight = FontWeight.SemiBold,
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Url"),
+                        FontSize = 12,
+                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemControlForegroundBaseMediumBrush"),
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Message"),
+                        FontSize = 12,
+                        TextWrapping = TextWrapping.Wrap,
+                    },
+                }
+            },
+        }
+    };
 
     private static FontFamily SymbolFontFamily() =>
         Application.Current?.FindResource("SymbolThemeFontFamily") as FontFamily ?? FontFamily.Default;

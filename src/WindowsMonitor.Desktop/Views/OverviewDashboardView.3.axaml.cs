@@ -16,7 +16,7 @@ public partial class OverviewDashboardView : UserControl
     {
         var button = new Button();
         button.Classes.Add("server-panel-button");
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenServerCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateToServerCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
@@ -71,7 +71,7 @@ public partial class OverviewDashboardView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 320
         };
-        BindPath(labelText, TextBlock.TextProperty, "Server.Label");
+        BindPath(labelText, TextBlock.TextProperty, "Server.TagsText");
         var labelBadge = new Border
         {
             CornerRadius = new CornerRadius(3),
@@ -80,7 +80,7 @@ public partial class OverviewDashboardView : UserControl
             Child = labelText
         };
         BindResource(labelBadge, Border.BackgroundProperty, "SystemControlHighlightAccentBrush");
-        BindPath(labelBadge, IsVisibleProperty, "Server.HasLabel");
+        BindPath(labelBadge, IsVisibleProperty, "Server.HasTags");
         titleRow.Children.Add(labelBadge);
         details.Children.Add(titleRow);
 
@@ -113,11 +113,11 @@ public partial class OverviewDashboardView : UserControl
         details.Children.Add(address);
 
         var versionText = new TextBlock { FontSize = 11, Foreground = Brushes.White };
-        BindPath(versionText, TextBlock.TextProperty, "AgentVersion");
+        BindPath(versionText, TextBlock.TextProperty, "Server.AgentVersion");
         var versionBadge = CreateBadge(0xFF555555, versionText);
         versionBadge.Margin = new Thickness(0, 4, 0, 0);
         versionBadge.HorizontalAlignment = HorizontalAlignment.Left;
-        BindPath(versionBadge, IsVisibleProperty, "AgentVersion", StringConverters.IsNotNullOrEmpty);
+        BindPath(versionBadge, IsVisibleProperty, "Server.AgentVersion", StringConverters.IsNotNullOrEmpty);
         details.Children.Add(versionBadge);
 
         identity.Children.Add(details);
@@ -142,7 +142,7 @@ public partial class OverviewDashboardView : UserControl
             Height = 10,
             Margin = new Thickness(0, 0, 8, 0)
         };
-        BindPath(dot, Shape.FillProperty, "Server.IsOnline", FindConverter("BoolToColorConverter"));
+        BindPath(dot, Shape.FillProperty, "Server.IsActive", FindConverter("BoolToColorConverter"));
         status.Children.Add(dot);
 
         var statusText = new TextBlock
@@ -150,12 +150,12 @@ public partial class OverviewDashboardView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 16, 0)
         };
-        BindPath(statusText, TextBlock.TextProperty, "Server.IsOnline", FindConverter("BoolToStatusConverter"));
+        BindPath(statusText, TextBlock.TextProperty, "Server.IsActive", FindConverter("BoolToStatusConverter"));
         status.Children.Add(statusText);
 
         var maintenance = CreateStatusBadge(0xFFFFB300,
             new TextBlock { Text = "In maintenance", FontSize = 11, Foreground = Brushes.Black });
-        BindPath(maintenance, IsVisibleProperty, "IsInMaintenance");
+        BindPath(maintenance, IsVisibleProperty, "InMaintenance");
         ToolTip.SetTip(maintenance, "A maintenance window is active: alerts are paused for this server");
         status.Children.Add(maintenance);
 
@@ -166,9 +166,9 @@ public partial class OverviewDashboardView : UserControl
         status.Children.Add(reboot);
 
         var endpointsText = new TextBlock { FontSize = 11, Foreground = Brushes.White };
-        BindPath(endpointsText, TextBlock.TextProperty, "Server.DownEndpointsText");
+        BindPath(endpointsText, TextBlock.TextProperty, "Server.EndpointsDownText");
         var endpoints = CreateStatusBadge(0xFFE53935, endpointsText);
-        BindPath(endpoints, IsVisibleProperty, "Server.HasDownEndpoints");
+        BindPath(endpoints, IsVisibleProperty, "Server.HasEndpointsDown");
         ToolTip.SetTip(endpoints, "HTTP(S) endpoints of this server that the hub's last check found down (see Endpoints)");
         status.Children.Add(endpoints);
 
@@ -180,7 +180,7 @@ public partial class OverviewDashboardView : UserControl
         status.Children.Add(updates);
 
         var lastSeen = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        BindPath(lastSeen, TextBlock.TextProperty, "LastSeenText");
+        BindPath(lastSeen, TextBlock.TextProperty, "LastSeenFormatted");
         BindResource(lastSeen, TextBlock.ForegroundProperty, "SystemControlForegroundBaseMediumBrush");
         status.Children.Add(lastSeen);
 
@@ -194,23 +194,23 @@ public partial class OverviewDashboardView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,16,*"),
             RowDefinitions = new RowDefinitions("Auto,16,Auto")
         };
-        BindPath(metrics, IsVisibleProperty, "HasMetrics");
+        BindPath(metrics, IsVisibleProperty, "HasData");
 
         var cpu = AddMetricCard(metrics, 0, 0, "CPU");
-        cpu.Children.Add(CreatePercentRow("CpuUsage"));
-        cpu.Children.Add(CreateUsageBar("CpuUsage", new Thickness(0, 8, 0, 0)));
+        cpu.Children.Add(CreatePercentRow("CpuPercent"));
+        cpu.Children.Add(CreateUsageBar("CpuPercent", new Thickness(0, 8, 0, 0)));
 
         var memory = AddMetricCard(metrics, 0, 2, "Memory");
-        memory.Children.Add(CreatePercentRow("MemoryUsage"));
+        memory.Children.Add(CreatePercentRow("MemoryPercent"));
         var memoryDetails = new TextBlock
         {
             FontSize = 11,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        BindPath(memoryDetails, TextBlock.TextProperty, "MemoryDetails");
+        BindPath(memoryDetails, TextBlock.TextProperty, "MemoryUsedFormatted");
         BindResource(memoryDetails, TextBlock.ForegroundProperty, "SystemControlForegroundBaseMediumBrush");
         memory.Children.Add(memoryDetails);
-        memory.Children.Add(CreateUsageBar("MemoryUsage", new Thickness(0, 4, 0, 0)));
+        memory.Children.Add(CreateUsageBar("MemoryPercent", new Thickness(0, 4, 0, 0)));
 
         var disk = AddMetricCard(metrics, 2, 0, "Disk");
         var diskSummary = new TextBlock
@@ -234,9 +234,9 @@ public partial class OverviewDashboardView : UserControl
             FontSize = 20,
             VerticalAlignment = VerticalAlignment.Center
         };
-        BindPath(healthIcon, TextBlock.TextProperty, "HealthStatus", FindConverter("HealthStatusToIconConverter"));
+        BindPath(healthIcon, TextBlock.TextProperty, "Health", FindConverter("HealthStatusToIconConverter"));
         ApplySymbolFont(healthIcon);
-        BindPath(healthIcon, TextBlock.ForegroundProperty, "HealthStatus", FindConverter("HealthStatusToColorConverter"));
+        BindPath(healthIcon, TextBlock.ForegroundProperty, "Health", FindConverter("HealthStatusToColorConverter"));
         healthRow.Children.Add(healthIcon);
 
         var alerts = new TextBlock
@@ -245,7 +245,7 @@ public partial class OverviewDashboardView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(8, 0, 0, 0)
         };
-        BindPath(alerts, TextBlock.TextProperty, "ActiveAlertCount", stringFormat: "{0} alerts");
+        BindPath(alerts, TextBlock.TextProperty, "AlertCount", stringFormat: "{0} alerts");
         healthRow.Children.Add(alerts);
         health.Children.Add(healthRow);
 
@@ -266,7 +266,7 @@ public partial class OverviewDashboardView : UserControl
             Padding = new Thickness(24),
             Child = message
         };
-        BindPath(card, IsVisibleProperty, "!HasMetrics");
+        BindPath(card, IsVisibleProperty, "!HasData");
         card.Classes.Add("metric-card");
         return card;
     }

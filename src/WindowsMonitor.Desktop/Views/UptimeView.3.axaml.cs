@@ -28,7 +28,7 @@ public partial class UptimeView : UserControl
                 Converter = this.FindResource("UptimeStatusToBrushConverter") as IValueConverter
             };
             bar.Bind(Border.BackgroundProperty, backgroundBinding);
-            bar.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            bar.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
 
             return bar;
         });

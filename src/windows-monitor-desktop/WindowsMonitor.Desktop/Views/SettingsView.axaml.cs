@@ -5,4 +5,8 @@ namespace WindowsMonitor.Desktop.Views;
 
 public partial class SettingsView : UserControl
 {
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
 }
