@@ -417,7 +417,7 @@ namespace WindowsMonitor.Desktop.Views
 
         private object? FindStaticResource(string key)
         {
-            return this.FindResource(key) ?? Application.Current?.FindResource(key);
+            return this.TryFindResource(key, out var value) ? value : Application.Current?.FindResource(key);
         }
     }
 }
