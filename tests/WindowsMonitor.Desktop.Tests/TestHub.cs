@@ -1,0 +1,39 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using WindowsMonitor.Hub;
+
+namespace WindowsMonitor.Desktop.Tests;
+
+/// <summary>The hub stand-in, started in the test on 127.0.0.1 with a free port.</summary>
+public sealed class TestHub : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    public string Url { get; }
+
+    private TestHub(WebApplication app, string url)
+    {
+        _app = app;
+        Url = url;
+    }
+
+    public static async Task<TestHub> StartAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var url = $"http://127.0.0.1:{port}";
+        var app = HubServer.Create(Path.Combine(AppContext.BaseDirectory, "hub-data.json"), url);
+        await app.StartAsync();
+        return new TestHub(app, url);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+    }
+}
