@@ -60,7 +60,12 @@ public class AlertPopupWindow : Window
                         Children =
                         {
                             new TextBlock { Text = alert.Title, FontSize = 16, FontWeight = FontWeight.Bold },
-                            new TextBlock { Text = $"{alert.SourceDisplayName} · {alert.Severity}", Opacity = 0.7 },
+                            new TextBlock
+                            {
+                                Text = string.Join(" · ", new[] { alert.RuleName, alert.SourceDisplayName, alert.Severity }.Where(s => !string.IsNullOrEmpty(s))),
+                                Opacity = 0.7,
+                                TextTrimming = TextTrimming.CharacterEllipsis
+                            },
                             new TextBlock { Text = alert.Message, TextWrapping = TextWrapping.Wrap, MaxLines = 3 }
                         }
                     }
