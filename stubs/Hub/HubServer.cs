@@ -60,7 +60,7 @@ public static class HubServer
             }));
         api.MapGet("/servers/{id:int}/services", (HttpContext c, int id) => OnServer(c, id, (s, now) => L(s.Services).OrderBy(v => v.Name).Select(v => new
         {
-            serviceName = v.Name, displayName = v.Display, status = v.Status, startType = v.StartType, isConfigured = v.Configured,
+            serviceName = v.Name, displayName = v.Display, status = v.Status, startType = v.StartType, isConfigured = v.Configured ?? false,
             changedAt = now.AddMinutes(-v.ChangedAgo), lastSeenAt = hub.LastSeen(s, now)
         })));
         string[] severities = ["Critical", "Important", "Moderate", "Low"];
