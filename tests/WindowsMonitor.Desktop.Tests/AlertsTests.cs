@@ -15,14 +15,8 @@ public class AlertsTests
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
+        var api = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" });
         var settings = new SettingsService();
-        await settings.SaveAsync(new AppSettings
-        {
-            ApiEndpoint = hub.Url,
-            CustomerProfiles = [new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" }],
-        });
-        var api = new MultiCustomerApiClient();
-        api.SetBaseUrl(hub.Url);
         var service = new AlertService();
         // As MainWindowViewModel wires it: Refresh polls the alert service at once.
         var vm = new AlertsViewModel(service, api, settings) { RefreshRequested = async () => await service.RefreshAsync(api, (await settings.LoadAsync()).CustomerProfiles) };

@@ -1,5 +1,4 @@
 using Avalonia.Headless.XUnit;
-using WindowsMonitor.Desktop.Models;
 using WindowsMonitor.Desktop.Services;
 using WindowsMonitor.Desktop.ViewModels;
 using Xunit;
@@ -8,20 +7,12 @@ namespace WindowsMonitor.Desktop.Tests;
 
 public class HttpChecksTests
 {
-    private static async Task<MultiCustomerApiClient> ConnectAsync(TestHub hub, params CustomerProfile[] profiles)
-    {
-        await new SettingsService().SaveAsync(new AppSettings { ApiEndpoint = hub.Url, CustomerProfiles = [.. profiles] });
-        var api = new MultiCustomerApiClient();
-        api.SetBaseUrl(hub.Url);
-        return api;
-    }
-
     [AvaloniaFact]
     public async Task Endpoints_page_lists_checks_down_first_with_the_selected_history_and_a_failing_key_error()
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
-        var api = await ConnectAsync(hub, new() { Name = "Contoso", ApiKey = "contoso-key" },
+        var api = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" },
             new() { Name = "Fabrikam", ApiKey = "fabrikam-key" }, new() { Name = "Old key", ApiKey = "revoked-key" });
         var vm = new EndpointsViewModel(api, new SettingsService());
 
@@ -54,7 +45,7 @@ public class HttpChecksTests
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
-        var api = await ConnectAsync(hub, new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" });
+        var api = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" });
         var vm = new SitesViewModel(api, new SettingsService());
 
         await vm.RefreshCommand.ExecuteAsync(null);

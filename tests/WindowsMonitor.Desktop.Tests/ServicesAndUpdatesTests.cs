@@ -1,5 +1,4 @@
 using Avalonia.Headless.XUnit;
-using WindowsMonitor.Desktop.Models;
 using WindowsMonitor.Desktop.Services;
 using WindowsMonitor.Desktop.ViewModels;
 using Xunit;
@@ -8,20 +7,12 @@ namespace WindowsMonitor.Desktop.Tests;
 
 public class ServicesAndUpdatesTests
 {
-    private static async Task<MultiCustomerApiClient> ConnectAsync(TestHub hub, params CustomerProfile[] profiles)
-    {
-        await new SettingsService().SaveAsync(new AppSettings { ApiEndpoint = hub.Url, CustomerProfiles = [.. profiles] });
-        var api = new MultiCustomerApiClient();
-        api.SetBaseUrl(hub.Url);
-        return api;
-    }
-
     [AvaloniaFact]
     public async Task Services_page_counts_every_servers_services_and_hides_running_unconfigured_ones_until_asked()
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
-        var api = await ConnectAsync(hub, new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" },
+        var api = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" },
             new() { Name = "Off", ApiKey = "fabrikam-key", IsEnabled = false });
         var vm = new ServicesViewModel(api, new SettingsService());
 
@@ -51,7 +42,7 @@ public class ServicesAndUpdatesTests
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
-        var api = await ConnectAsync(hub, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" }, new() { Name = "Contoso", ApiKey = "contoso-key" },
+        var api = await hub.ConnectAsync(new() { Name = "Fabrikam", ApiKey = "fabrikam-key" }, new() { Name = "Contoso", ApiKey = "contoso-key" },
             new() { Name = "Old key", ApiKey = "revoked-key" });
         var vm = new UpdatesViewModel(api, new SettingsService());
 

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using WindowsMonitor.Desktop.Models;
+using WindowsMonitor.Desktop.Services;
 using WindowsMonitor.Hub;
 
 namespace WindowsMonitor.Desktop.Tests;
@@ -29,6 +31,15 @@ public sealed class TestHub : IAsyncDisposable
         var app = HubServer.Create(Path.Combine(AppContext.BaseDirectory, "hub-data.json"), url);
         await app.StartAsync();
         return new TestHub(app, url);
+    }
+
+    /// <summary>Saves settings with these profiles for this hub; returns a client pointed at it, as the program sets one up.</summary>
+    public async Task<MultiCustomerApiClient> ConnectAsync(params CustomerProfile[] profiles)
+    {
+        await new SettingsService().SaveAsync(new AppSettings { ApiEndpoint = Url, CustomerProfiles = [.. profiles] });
+        var api = new MultiCustomerApiClient();
+        api.SetBaseUrl(Url);
+        return api;
     }
 
     public async ValueTask DisposeAsync()

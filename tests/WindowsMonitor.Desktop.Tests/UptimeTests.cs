@@ -13,13 +13,7 @@ public class UptimeTests
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
-        await new SettingsService().SaveAsync(new AppSettings
-        {
-            ApiEndpoint = hub.Url,
-            CustomerProfiles = [new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" }],
-        });
-        var api = new MultiCustomerApiClient();
-        api.SetBaseUrl(hub.Url);
+        var api = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" });
         var vm = new UptimeViewModel(api, new SettingsService());
 
         await vm.RefreshCommand.ExecuteAsync(null);
