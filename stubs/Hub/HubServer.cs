@@ -35,6 +35,11 @@ public static class HubServer
                 return;
             }
             ctx.Items[nameof(Caller)] = caller;
+            if (hub.Data.FailingPaths?.Contains(path, StringComparer.OrdinalIgnoreCase) == true)
+            {
+                await Error(500, "This section could not be read").ExecuteAsync(ctx);
+                return;
+            }
             await next();
         });
 

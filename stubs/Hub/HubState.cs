@@ -271,7 +271,7 @@ record AlertOut(long Id, int RuleId, string RuleName, string CustomerName, strin
 
 // The data file (hub-data.json): what the stand-in serves.
 record HubData(int OfflineAfterMinutes, int TokenDays, int SampleMinutes, int CheckHistoryMinutes, List<Customer> Customers, List<User> Users,
-    List<Server> Servers, List<Check> Sites, List<Check> Endpoints, List<Rule> AlertRules, List<Alert> Alerts);
+    List<Server> Servers, List<Check> Sites, List<Check> Endpoints, List<Rule> AlertRules, List<Alert> Alerts, List<string>? FailingPaths = null);
 record Customer(int Id, string Name, List<ApiKey> Keys);
 record ApiKey(string Key, bool ReadOnly);
 record User(string Username, string Password, string DisplayName, bool IsAdmin, List<int> Customers);
