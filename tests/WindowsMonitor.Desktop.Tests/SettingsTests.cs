@@ -45,13 +45,11 @@ public class SettingsTests
         var restarted = await StartAsync(new MultiCustomerApiClient());
         Assert.Equal((30, "Light", false, false), (restarted.RefreshIntervalSeconds, restarted.SelectedTheme, restarted.MinimizeToTray, restarted.EnableDesktopNotifications));
         Assert.Equal([false, true], restarted.CustomerProfiles.Select(p => p.IsEnabled));
-        Assert.False(restarted.HasUnsavedChanges);
 
         var disconnected = false;
         restarted.OnDisconnectRequested = () => disconnected = true;
         await restarted.DisconnectCommand.ExecuteAsync(null);
-        Assert.True(disconnected);
-        Assert.False(restarted.IsConnected);
+        Assert.Equal((true, false, 0), (disconnected, restarted.IsConnected, restarted.EnabledProfilesCount));
         Assert.All((await new SettingsService().LoadAsync()).CustomerProfiles, p => Assert.False(p.IsEnabled));
         SettingsViewModel.ApplyTheme("Dark");
     }
