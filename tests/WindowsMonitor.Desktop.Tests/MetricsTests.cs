@@ -67,8 +67,11 @@ public class MetricsTests
     public async Task A_section_the_hub_fails_stays_empty_while_the_others_show()
     {
         using var config = new TempConfig();
-        await using var hub = await TestHub.StartAsync();
-        // hub-data.json's failingPaths: CON-APP02's processes answer 500.
+        // The stand-in's data with failingPaths: CON-APP02's processes answer 500.
+        var data = Path.Combine(config.Folder, "hub-data.json");
+        File.WriteAllText(data, File.ReadAllText(TestHub.DataFile)
+            .Replace("\"offlineAfterMinutes\"", "\"failingPaths\": [\"/api/servers/3/processes\"], \"offlineAfterMinutes\""));
+        await using var hub = await TestHub.StartAsync(data);
         var vm = await StartAsync(hub.Url, 3, new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" });
 
         Assert.Equal(3, vm.SelectedServer!.Id);

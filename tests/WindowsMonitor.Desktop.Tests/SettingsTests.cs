@@ -35,7 +35,9 @@ public class SettingsTests
         vm.EnableDesktopNotifications = false;
         Assert.True(vm.HasUnsavedChanges);
         Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);
-        await vm.SaveCommand.ExecuteAsync(null);
+        // The timers read the file all the time: a read in progress must not stop the save.
+        using (File.OpenRead(SettingsService.SettingsPath))
+            await vm.SaveCommand.ExecuteAsync(null);
         Assert.False(vm.HasUnsavedChanges);
 
         // A profile's switch is saved at once, without Save Settings.

@@ -12,6 +12,8 @@ public sealed class TestHub : IAsyncDisposable
 {
     private readonly WebApplication _app;
 
+    public static string DataFile => Path.Combine(AppContext.BaseDirectory, "hub-data.json");
+
     public string Url { get; }
 
     private TestHub(WebApplication app, string url)
@@ -20,7 +22,8 @@ public sealed class TestHub : IAsyncDisposable
         Url = url;
     }
 
-    public static async Task<TestHub> StartAsync()
+    /// <summary>Starts the stand-in on the data file beside it, or on another one.</summary>
+    public static async Task<TestHub> StartAsync(string? dataPath = null)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -28,7 +31,7 @@ public sealed class TestHub : IAsyncDisposable
         listener.Stop();
 
         var url = $"http://127.0.0.1:{port}";
-        var app = HubServer.Create(Path.Combine(AppContext.BaseDirectory, "hub-data.json"), url);
+        var app = HubServer.Create(dataPath ?? DataFile, url);
         await app.StartAsync();
         return new TestHub(app, url);
     }

@@ -41,10 +41,15 @@ public class SettingsService
         return await JsonSerializer.DeserializeAsync<AppSettings>(stream, JsonOptions).ConfigureAwait(false) ?? new AppSettings();
     }
 
+    /// <summary>Writes a new file and moves it over the old one, so a load that is reading it meanwhile doesn't stop the save.</summary>
     public async Task SaveAsync(AppSettings settings)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-        using var stream = File.Create(SettingsPath);
-        await JsonSerializer.SerializeAsync(stream, settings, JsonOptions).ConfigureAwait(false);
+        var staged = $"{SettingsPath}.{Guid.NewGuid():N}.tmp";
+        using (var stream = File.Create(staged))
+        {
+            await JsonSerializer.SerializeAsync(stream, settings, JsonOptions).ConfigureAwait(false);
+        }
+        File.Move(staged, SettingsPath, overwrite: true);
     }
 }
