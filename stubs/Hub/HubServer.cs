@@ -77,7 +77,7 @@ public static class HubServer
             timestamp = s.Processes is null ? (DateTime?)null : hub.LastSeen(s, now),
             processes = L(s.Processes).OrderByDescending(p => p.Cpu).Select(p => new { processId = p.Pid, name = p.Name, cpuPercent = p.Cpu, workingSetBytes = (long)(p.Mb * Mb) })
         }));
-        api.MapGet("/servers/{id:int}/events", (HttpContext c, int id, int? limit) => OnServer(c, id, (s, now) => L(s.Events).OrderBy(e => e.Ago).Take(limit ?? 50)
+        api.MapGet("/servers/{id:int}/events", (HttpContext c, int id, int? limit) => OnServer(c, id, (s, now) => L(s.Events).Where(e => e.Level is "Critical" or "Error").OrderBy(e => e.Ago).Take(limit ?? 50)
             .Select(e => new { timeCreated = now.AddMinutes(-e.Ago), level = e.Level, source = e.Source, eventId = e.EventId, message = e.Message })));
         api.MapGet("/servers/{id:int}/certificates", (HttpContext c, int id) => OnServer(c, id, (s, now) => L(s.Certificates).OrderBy(x => x.Days).Select(x =>
         {

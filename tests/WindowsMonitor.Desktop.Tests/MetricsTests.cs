@@ -51,7 +51,7 @@ public class MetricsTests
         Assert.Equal("Full in ~95 days at the current growth", vm.DiskMetrics[1].Forecast);
         Assert.True(vm.HasDiskIo);
         Assert.Equal([("w3wp", "1.4 GB"), ("MsMpEng", "310 MB"), ("svchost", "95 MB"), ("WindowsMonitor.Agent", "60 MB")], vm.TopProcesses.Select(p => (p.Name, p.Memory)));
-        Assert.Equal(["W3SVC", "ASP.NET 4.0.30319.0", "Service Control Manager"], vm.RecentEvents.Select(e => e.Source));
+        Assert.Equal(["ASP.NET 4.0.30319.0"], vm.RecentEvents.Select(e => e.Source));
         Assert.Equal([("CN=legacy.contoso.com", "Expired 5 days ago"), ("CN=www.contoso.com", null), ("CN=intranet.contoso.local", null)],
             vm.Certificates.Select(c => (c.Subject, c.DaysUntilExpiry < 0 ? c.Expiry : null)));
         Assert.Equal([("IIS application pools", "OK"), ("Free space C:", "Warning")], vm.Checks.Select(c => (c.Name, c.Status)));

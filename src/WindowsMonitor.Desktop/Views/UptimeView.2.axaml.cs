@@ -20,7 +20,7 @@ public partial class UptimeView : UserControl
     {
         return new FuncDataTemplate<UptimeItem>((_, _) =>
         {
-            var button = new Button { CommandParameter = null };
+            var button = new Button();
             button.Classes.Add("uptime-server");
             button.BindClass("selected", new Binding("IsSelected"), null);
             button.Bind(Button.CommandProperty, new Binding("DataContext.SelectItemCommand")
