@@ -14,16 +14,9 @@ public class OverviewDashboardTests
     {
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
-        var settings = new AppSettings
-        {
-            ApiEndpoint = hub.Url,
-            CustomerProfiles = [new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "wrong-key" }]
-        };
-        await new SettingsService().SaveAsync(settings);
-        var client = new MultiCustomerApiClient();
-        client.SetBaseUrl(hub.Url);
+        var client = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "wrong-key" });
         var alerts = new AlertService();
-        await alerts.RefreshAsync(client, settings.CustomerProfiles);
+        await alerts.RefreshAsync(client, (await new SettingsService().LoadAsync()).CustomerProfiles);
         var vm = new OverviewDashboardViewModel(client, alerts, new SettingsService());
         CustomerServerInfo? opened = null;
         vm.OnNavigateToServer = s => opened = s;
