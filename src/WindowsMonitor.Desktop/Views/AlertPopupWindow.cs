@@ -12,13 +12,10 @@ namespace WindowsMonitor.Desktop.Views;
 /// </summary>
 public class AlertPopupWindow : Window
 {
-    private readonly AlertEvent _alert;
-
     public event EventHandler<AlertEvent>? ViewClicked;
 
     public AlertPopupWindow(AlertEvent alert)
     {
-        _alert = alert;
         Width = 360;
         Height = 160;
         CanResize = false;
@@ -31,7 +28,7 @@ public class AlertPopupWindow : Window
         var view = new Button { Content = "View", Classes = { "accent" } };
         view.Click += (_, _) =>
         {
-            ViewClicked?.Invoke(this, _alert);
+            ViewClicked?.Invoke(this, alert);
             Close();
         };
         var dismiss = new Button { Content = "Dismiss" };
