@@ -51,8 +51,8 @@ public class NotificationService
 
         var area = screen.WorkingArea;
         var scaling = screen.Scaling;
-        var x = (int)(area.Right / scaling - popup.Width - 20);
-        var y = (int)(area.Bottom / scaling - popup.Height - 20);
+        var x = area.Right - (int)((popup.Width + 20) * scaling);
+        var y = area.Bottom - (int)((popup.Height + 20) * scaling);
 
         popup.Position = new PixelPoint(x, y);
     }
