@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using WindowsMonitor.Desktop.Models;
-
 namespace WindowsMonitor.Desktop.Services;
 
 /// <summary>

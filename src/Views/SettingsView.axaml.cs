@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using WindowsMonitor.Desktop.ViewModels;
 
 namespace WindowsMonitor.Desktop.Views;
 

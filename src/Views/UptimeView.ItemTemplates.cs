@@ -4,12 +4,8 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Media;
 using WindowsMonitor.Desktop.Models;
-using WindowsMonitor.Desktop.Services;
-using WindowsMonitor.Desktop.ViewModels;
 
 namespace WindowsMonitor.Desktop.Views;
 
