@@ -148,6 +148,6 @@ public class AlertService
         Severity = alerts.Any(a => a.Severity == "Critical") ? "Critical" : "Warning",
         Status = "firing",
         TriggeredAt = DateTime.UtcNow,
-        Message = string.Join("\n", alerts.Take(3).Select(a => a.Message)) + (alerts.Count > 3 ? "\n..." : "")
+        Message = string.Join("\n", alerts.Take(MaxIndividualPopups).Select(a => a.Message)) + (alerts.Count > MaxIndividualPopups ? "\n..." : "")
     };
 }
