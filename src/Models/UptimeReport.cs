@@ -397,6 +397,5 @@ public class UptimeIncident
 
     public bool HasAlerts => Alerts.Count > 0;
 
-    public string AlertsText => string.Join("\n", System.Linq.Enumerable.Select(Alerts, a =>
-        "Alert: " + a));
+    public string AlertsText => string.Join("\n", Alerts.Select(a => "Alert: " + a));
 }

@@ -302,7 +302,7 @@ public partial class DashboardViewModel : ViewModelBase
 
             Servers.Clear();
 
-            var errors = new System.Collections.Generic.List<string>();
+            var errors = new List<string>();
             
             foreach (var profile in enabledProfiles)
             {

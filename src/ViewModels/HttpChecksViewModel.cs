@@ -265,9 +265,7 @@ public abstract partial class HttpChecksViewModel : ViewModelBase
                 return;
             var to = DateTime.UtcNow;
             var from = SelectedRange == "7d" ? to.AddDays(-7) : to.AddHours(-24);
-            var response = await FetchHistoryAsync(profile.Credential, item.Id, from);
-
-            var history = response;
+            var history = await FetchHistoryAsync(profile.Credential, item.Id, from);
             var points = Downsample(history.Where(r => r.Success && r.ResponseMs != null).ToList(), from, to);
             var failures = history.Where(r => !r.Success).ToList();
             var passed = history.Count(r => r.Success);

@@ -129,11 +129,11 @@ public partial class UptimeViewModel : ViewModelBase
                 try
                 {
                     var report = await _apiClient.GetUptimeAsync(profile.Credential, range);
-                    return (Profile: profile, Report: (UptimeReport?)report, Sites: await sitesTask, Error: (string?)null);
+                    return (Profile: profile, Report: report, Sites: await sitesTask, Error: (string?)null);
                 }
                 catch (Exception ex)
                 {
-                    return (Profile: profile, Report: (UptimeReport?)null, Sites: await sitesTask, Error: (string?)ex.Message);
+                    return (Profile: profile, Report: (UptimeReport?)null, Sites: await sitesTask, Error: ex.Message);
                 }
             }));
             foreach (var (profile, report, (profileSites, siteError), error) in results)
