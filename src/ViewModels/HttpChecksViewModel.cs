@@ -19,8 +19,8 @@ using WindowsMonitor.Desktop.Services;
 namespace WindowsMonitor.Desktop.ViewModels;
 
 /// <summary>
-/// Shared logic of every page that lists checks with a detail panel — HTTP checks
-/// and web links share it. Subclasses supply the endpoints that read the items and their history.
+/// Shared logic of every page that lists checks with a detail panel — the Endpoints and
+/// Sites pages share it. Subclasses supply the endpoints that read the items and their history.
 /// </summary>
 public abstract partial class HttpChecksViewModel : ViewModelBase
 {
@@ -72,7 +72,7 @@ public abstract partial class HttpChecksViewModel : ViewModelBase
     public abstract string Description { get; }
     public abstract string EmptyText { get; }
 
-    /// <summary>"checks" or "links" — what the endpoints call what we show.</summary>
+    /// <summary>"endpoints" or "sites" — what the page's messages call what we show.</summary>
     protected abstract string Noun { get; }
     protected virtual string MissingMessage => $"the hub does not check {Noun} yet (update the hub)";
 

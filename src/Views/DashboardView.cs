@@ -3,7 +3,7 @@ using Avalonia.Controls;
 namespace WindowsMonitor.Desktop.Views;
 
 /// <summary>
-/// The main dashboard view.
+/// Detailed metrics of the selected server (the Metrics page).
 /// </summary>
 public partial class DashboardView : UserControl
 {
