@@ -7,7 +7,7 @@ using Avalonia.Data.Converters;
 namespace WindowsMonitor.Desktop.Views;
 
 /// <summary>
-/// Recent run history shown as a sequence of coloured bars.
+/// The uptime of each period of the selected range, one coloured bar per bucket.
 /// </summary>
 public partial class UptimeView : UserControl
 {
@@ -23,11 +23,10 @@ public partial class UptimeView : UserControl
             var bar = new Border();
             bar.Classes.Add("bar");
 
-            var backgroundBinding = new Binding("Status")
+            bar.Bind(Border.BackgroundProperty, new Binding("Status")
             {
                 Converter = this.FindResource("UptimeStatusToBrushConverter") as IValueConverter
-            };
-            bar.Bind(Border.BackgroundProperty, backgroundBinding);
+            });
             bar.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
 
             return bar;

@@ -1,17 +1,17 @@
 namespace WindowsMonitor.Desktop.Views
 {
-    using global::Avalonia;
-    using global::Avalonia.Controls;
-    using global::Avalonia.Controls.Presenters;
-    using global::Avalonia.Controls.Primitives;
-    using global::Avalonia.Controls.Templates;
-    using global::Avalonia.Data;
-    using global::Avalonia.Data.Converters;
-    using global::Avalonia.Layout;
-    using global::Avalonia.Markup.Xaml.MarkupExtensions;
-    using global::Avalonia.Media;
-    using global::Avalonia.Media.Immutable;
-    using global::Avalonia.Styling;
+    using Avalonia;
+    using Avalonia.Controls;
+    using Avalonia.Controls.Presenters;
+    using Avalonia.Controls.Primitives;
+    using Avalonia.Controls.Templates;
+    using Avalonia.Data;
+    using Avalonia.Data.Converters;
+    using Avalonia.Layout;
+    using Avalonia.Markup.Xaml.MarkupExtensions;
+    using Avalonia.Media;
+    using Avalonia.Media.Immutable;
+    using Avalonia.Styling;
     using WindowsMonitor.Desktop.Models;
 
     public partial class UptimeView : UserControl
