@@ -26,6 +26,7 @@ public partial class DashboardViewModel : ViewModelBase
     private bool _isInitializing;
     private bool _isRefreshing;  // Guard against concurrent refresh calls
     private readonly object _refreshLock = new();
+    private string? _serversError;  // kept on screen across refreshes until the servers load again
 
     [ObservableProperty]
     private bool _isLoading;
@@ -279,6 +280,9 @@ public partial class DashboardViewModel : ViewModelBase
 
     partial void OnSelectedServerChanged(CustomerServerInfo? value)
     {
+        // The summary line belongs to the server it was read for.
+        HostSummary = ShutdownNoticeText = ShutdownNoticeTip = string.Empty;
+        IsRebootPending = false;
         if (value != null)
         {
             _ = SaveSelectedServerAsync(value.Id);
@@ -295,7 +299,7 @@ public partial class DashboardViewModel : ViewModelBase
         try
         {
             IsLoading = true;
-            ErrorMessage = null;
+            ErrorMessage = _serversError = null;
 
             var settings = await _settingsService.LoadAsync();
             var enabledProfiles = settings.CustomerProfiles.Where(p => p.IsEnabled).ToList();
@@ -329,7 +333,7 @@ public partial class DashboardViewModel : ViewModelBase
 
             if (errors.Count > 0)
             {
-                ErrorMessage = $"Could not load servers for some customers: {string.Join("; ", errors)}";
+                ErrorMessage = _serversError = $"Could not load servers for some customers: {string.Join("; ", errors)}";
             }
         }
         catch (Exception exception)
@@ -345,7 +349,8 @@ public partial class DashboardViewModel : ViewModelBase
     [RelayCommand]
     private async Task RefreshDataAsync()
     {
-        if (SelectedServer == null || !_apiClient.IsConfigured || string.IsNullOrEmpty(SelectedServer.Credential))
+        var server = SelectedServer;
+        if (server == null || !_apiClient.IsConfigured || string.IsNullOrEmpty(server.Credential))
         {
             return;
         }
@@ -361,11 +366,11 @@ public partial class DashboardViewModel : ViewModelBase
 
         try
         {
-            ErrorMessage = null;
+            ErrorMessage = _serversError;
 
             var metrics = await _apiClient.GetMetricsAsync(
-                SelectedServer.Credential,
-                SelectedServer.Id,
+                server.Credential,
+                server.Id,
                 from: DateTime.UtcNow.AddHours(-1),
                 to: null,
                 limit: 60);
@@ -380,7 +385,7 @@ public partial class DashboardViewModel : ViewModelBase
             ServerInfo? serverInfo = null;
             try
             {
-                serverInfo = await _apiClient.GetServerAsync(SelectedServer.Credential, SelectedServer.Id);
+                serverInfo = await _apiClient.GetServerAsync(server.Credential, server.Id);
             }
             catch (HttpRequestException)
             {
@@ -388,8 +393,8 @@ public partial class DashboardViewModel : ViewModelBase
                 // refresh without its CPU/memory/network data too.
             }
 
-            var apiKey = SelectedServer.Credential;
-            var serverId = SelectedServer.Id;
+            var apiKey = server.Credential;
+            var serverId = server.Id;
 
             var processesTask = TryGet(() => _apiClient.GetProcessesAsync(apiKey, serverId), new ProcessSnapshot());
             var eventsTask = TryGet(() => _apiClient.GetEventLogAsync(apiKey, serverId, 20), new List<EventLogEntry>());
@@ -401,6 +406,12 @@ public partial class DashboardViewModel : ViewModelBase
 
             var forecasts = forecastTask.Result.ToDictionary(f => f.DriveName, StringComparer.OrdinalIgnoreCase);
             var processes = processesTask.Result;
+
+            // Another server was chosen meanwhile: its own refresh follows below.
+            if (SelectedServer != server)
+            {
+                return;
+            }
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -513,6 +524,11 @@ public partial class DashboardViewModel : ViewModelBase
         finally
         {
             _isRefreshing = false;
+            // A choice made while this refresh ran was dropped by the guard above.
+            if (SelectedServer != server)
+            {
+                await RefreshDataAsync();
+            }
         }
     }
 

@@ -25,13 +25,15 @@ public class MetricsTests
         using var config = new TempConfig();
         await using var hub = await TestHub.StartAsync();
         var vm = await StartAsync(hub.Url, 1,
-            new CustomerProfile { Name = "Fabrikam", ApiKey = "fabrikam-key" }, new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" });
+            new CustomerProfile { Name = "Fabrikam", ApiKey = "fabrikam-key" }, new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" },
+            new CustomerProfile { Name = "Old key", ApiKey = "revoked-key" });
 
         Assert.Equal(
             [("FAB-FS01 · File server", "Fabrikam"), ("CON-WEB01 · Web front end", "Contoso"), ("CON-SQL01 · Database", "Contoso"), ("CON-APP02 · Batch jobs", "Contoso")],
             vm.Servers.Select(s => (s.Server.DisplayName, s.CustomerName)));
         Assert.Equal(1, vm.SelectedServer!.Id);
-        Assert.Null(vm.ErrorMessage);
+        // The refresh after the servers load keeps the customer that failed on screen.
+        Assert.StartsWith("Could not load servers for some customers: Old key: API key invalid (401", vm.ErrorMessage);
 
         // CON-WEB01 in hub-data.json: CPU 35 ± 15 %, memory 62 ± 2 % of 16 GB, booted 310 h ago, a reboot pending.
         Assert.InRange(vm.CurrentCpuPercent, 20, 50);
@@ -61,17 +63,21 @@ public class MetricsTests
         for (var i = 0; i < 200 && vm.Certificates.FirstOrDefault()?.Subject != "CN=fab-fs01.fabrikam.local"; i++) await Task.Delay(10);
         Assert.Equal(["Shadow copies"], vm.Checks.Select(c => c.Name));
         Assert.Equal(4, (await new SettingsService().LoadAsync()).SelectedServerId);
+
+        // A second choice while the first still loads is shown whole: CON-APP02's summary with its 8 GB, not CON-SQL01's 64 GB.
+        vm.SelectedServer = vm.Servers[2];
+        vm.SelectedServer = vm.Servers[3];
+        for (var i = 0; i < 200 && !vm.HostSummary.StartsWith("Windows Server 2019"); i++) await Task.Delay(10);
+        Assert.Equal("8 GB", vm.CurrentMemoryTotal);
+        Assert.Equal(["C:"], vm.DiskMetrics.Select(d => d.DriveName));
     }
 
     [AvaloniaFact]
     public async Task A_section_the_hub_fails_stays_empty_while_the_others_show()
     {
         using var config = new TempConfig();
-        // The stand-in's data with failingPaths: CON-APP02's processes answer 500.
-        var data = Path.Combine(config.Folder, "hub-data.json");
-        File.WriteAllText(data, File.ReadAllText(TestHub.DataFile)
-            .Replace("\"offlineAfterMinutes\"", "\"failingPaths\": [\"/api/servers/3/processes\"], \"offlineAfterMinutes\""));
-        await using var hub = await TestHub.StartAsync(data);
+        // CON-APP02's processes and CON-WEB01's summary answer 500.
+        await using var hub = await TestHub.StartFailingAsync(config, "/api/servers/3/processes", "/api/servers/1");
         var vm = await StartAsync(hub.Url, 3, new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" });
 
         Assert.Equal(3, vm.SelectedServer!.Id);
@@ -81,5 +87,11 @@ public class MetricsTests
         Assert.Equal(["C:"], vm.DiskMetrics.Select(d => d.DriveName));
         Assert.Equal("Not growing", vm.DiskMetrics[0].Forecast);
         Assert.StartsWith("Windows Server 2019 Standard", vm.HostSummary);
+
+        // CON-WEB01 shows without a summary, not with CON-APP02's.
+        vm.SelectedServer = vm.Servers.Single(s => s.Id == 1);
+        for (var i = 0; i < 200 && vm.Checks.FirstOrDefault()?.Name != "IIS application pools"; i++) await Task.Delay(10);
+        Assert.Equal("16 GB", vm.CurrentMemoryTotal);
+        Assert.Equal("", vm.HostSummary);
     }
 }

@@ -36,6 +36,15 @@ public sealed class TestHub : IAsyncDisposable
         return new TestHub(app, url);
     }
 
+    /// <summary>Starts the stand-in on its data with failingPaths: these paths answer 500.</summary>
+    public static Task<TestHub> StartFailingAsync(TempConfig config, params string[] paths)
+    {
+        var data = Path.Combine(config.Folder, "hub-data.json");
+        File.WriteAllText(data, File.ReadAllText(DataFile).Replace("\"offlineAfterMinutes\"",
+            $"\"failingPaths\": [{string.Join(", ", paths.Select(p => $"\"{p}\""))}], \"offlineAfterMinutes\""));
+        return StartAsync(data);
+    }
+
     /// <summary>Saves settings with these profiles for this hub; returns a client pointed at it, as the program sets one up.</summary>
     public async Task<MultiCustomerApiClient> ConnectAsync(params CustomerProfile[] profiles)
     {
