@@ -88,8 +88,9 @@ public partial class ServicesViewModel : ViewModelBase
                                    IsConfigured = s.IsConfigured
                                }).ToList();
                            }
-                           catch
+                           catch (Exception ex)
                            {
+                               lock (errors) errors.Add($"{profile.Name} ({server.MachineName}): {ex.Message}");
                                return new List<ServerServiceStatus>();
                            }
                       }));

@@ -77,8 +77,9 @@ public partial class UpdatesViewModel : ViewModelBase
                                 LastSeenAt = u.LastSeenAt
                             }).ToList();
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            lock (errors) errors.Add($"{profile.Name} ({server.MachineName}): {ex.Message}");
                             return new List<ServerWindowsUpdate>();
                         }
                     }));

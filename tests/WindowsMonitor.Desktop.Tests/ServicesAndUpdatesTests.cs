@@ -56,4 +56,22 @@ public class ServicesAndUpdatesTests
         Assert.Equal("Could not load updates for some customers: Old key: API key invalid (401 Unauthorized). "
             + "Paused for this key until it is changed or tested in Settings.", vm.ErrorMessage);
     }
+
+    [AvaloniaFact]
+    public async Task A_server_whose_services_or_updates_cannot_be_read_is_named_not_dropped()
+    {
+        using var config = new TempConfig();
+        await using var hub = await TestHub.StartFailingAsync(config, "/api/servers/2/services", "/api/servers/4/updates");
+        var api = await hub.ConnectAsync(new() { Name = "Contoso", ApiKey = "contoso-key" }, new() { Name = "Fabrikam", ApiKey = "fabrikam-key" });
+        var services = new ServicesViewModel(api, new SettingsService());
+        var updates = new UpdatesViewModel(api, new SettingsService());
+
+        await services.RefreshCommand.ExecuteAsync(null);
+        await updates.RefreshCommand.ExecuteAsync(null);
+
+        Assert.Equal("Could not load services for some customers: Contoso (CON-SQL01): This section could not be read (500 Internal Server Error)", services.ErrorMessage);
+        Assert.DoesNotContain(services.Services, s => s.ServerId == 2);
+        Assert.Equal("Could not load updates for some customers: Fabrikam (FAB-FS01): This section could not be read (500 Internal Server Error)", updates.ErrorMessage);
+        Assert.Equal(7, updates.TotalCount);
+    }
 }
