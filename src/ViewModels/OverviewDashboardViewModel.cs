@@ -141,13 +141,13 @@ public partial class OverviewDashboardViewModel : ViewModelBase
                 return;
             }
 
-            var sitesTask = LoadSitesAsync(profiles);
+            var errors = new List<ProfileError>();
+            var sitesTask = LoadSitesAsync(profiles, errors);
             var serverResults = await _apiClient.GetServersFromAllProfilesAsync(profiles);
 
             var sites = await sitesTask;
 
             var summaries = new List<ServerMetricsSummary>();
-            var errors = new List<ProfileError>();
 
             foreach (var profile in profiles)
             {
@@ -156,6 +156,7 @@ public partial class OverviewDashboardViewModel : ViewModelBase
 
                 if (!result.Success)
                 {
+                    errors.RemoveAll(e => e.ProfileId == profile.Id); // this error covers its sites too
                     errors.Add(new ProfileError
                     {
                         ProfileId = profile.Id,
@@ -222,7 +223,7 @@ public partial class OverviewDashboardViewModel : ViewModelBase
         }
     }
 
-    private async Task<List<SiteStatus>> LoadSitesAsync(List<CustomerProfile> profiles)
+    private async Task<List<SiteStatus>> LoadSitesAsync(List<CustomerProfile> profiles, List<ProfileError> errors)
     {
         var perProfile = await Task.WhenAll(profiles.Select(async profile =>
         {
@@ -236,8 +237,9 @@ public partial class OverviewDashboardViewModel : ViewModelBase
                 }
                 return sites;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                lock (errors) errors.Add(new ProfileError { ProfileId = profile.Id, ProfileName = profile.Name, Message = "Sites: " + ex.Message });
                 return new List<SiteStatus>();
             }
         }));

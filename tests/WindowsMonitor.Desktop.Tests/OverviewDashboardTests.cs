@@ -52,6 +52,22 @@ public class OverviewDashboardTests
         Assert.Equal((1, "contoso-key", "Contoso"), (opened!.Id, opened.Credential, opened.CustomerName));
     }
 
+    [AvaloniaFact]
+    public async Task Sites_that_cannot_be_read_are_reported_not_shown_as_all_up()
+    {
+        using var config = new TempConfig();
+        await using var hub = await TestHub.StartFailingAsync(config, "/api/sites");
+        var client = await hub.ConnectAsync(new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" });
+        var vm = new OverviewDashboardViewModel(client, new AlertService(), new SettingsService());
+
+        await vm.InitializeAsync();
+        vm.StopAutoRefresh();
+
+        Assert.Equal(3, vm.ServerSummaries.Count);
+        var error = Assert.Single(vm.ProfileErrors);
+        Assert.Equal(("Contoso", "Sites: This section could not be read (500 Internal Server Error)"), (error.ProfileName, error.Message));
+    }
+
     [Fact]
     public void Health_comes_from_the_highest_usage_and_is_raised_by_firing_alerts()
     {
