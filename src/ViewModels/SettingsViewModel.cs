@@ -251,7 +251,7 @@ public partial class SettingsViewModel : ViewModelBase
         profile.TestResult = null;
 
         _suppressProfileSave = true;
-        try { SelectedProfile.IsEnabled = EditProfileIsEnabled; }
+        try { profile.IsEnabled = EditProfileIsEnabled; }
         finally { _suppressProfileSave = false; }
 
         IsEditingProfile = false;

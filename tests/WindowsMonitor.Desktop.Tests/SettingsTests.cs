@@ -123,13 +123,22 @@ public class SettingsTests
         Assert.Null(Assert.Single((await new SettingsService().LoadAsync()).CustomerProfiles).Token);
         Assert.False((await client.TestConnectionAsync(credential)).success);
 
+        // Switched off in the edit, then another row picked while the sign-in runs: the edited profile is the one switched off.
+        vm.AddProfileCommand.Execute(null);
+        (vm.EditProfileName, vm.EditProfileApiKey) = ("Contoso", "contoso-key");
+        await vm.SaveProfileEditCommand.ExecuteAsync(null);
+        var other = vm.CustomerProfiles[1];
         vm.EditProfileCommand.Execute(profile);
         vm.EditProfilePassword = "admin123";
-        await vm.SaveProfileEditCommand.ExecuteAsync(null);
+        vm.EditProfileIsEnabled = false;
+        var saving = vm.SaveProfileEditCommand.ExecuteAsync(null);
+        vm.SelectedProfile = other;
+        await saving;
+        Assert.Equal((false, true), (profile.IsEnabled, other.IsEnabled));
         credential = profile.Credential!;
         await vm.DeleteProfileCommand.ExecuteAsync(profile);
-        Assert.Empty(vm.CustomerProfiles);
-        Assert.Empty((await new SettingsService().LoadAsync()).CustomerProfiles);
+        Assert.Equal([other], vm.CustomerProfiles);
+        Assert.Equal(["Contoso"], (await new SettingsService().LoadAsync()).CustomerProfiles.Select(p => p.Name));
         Assert.False((await client.TestConnectionAsync(credential)).success);
     }
 
