@@ -108,6 +108,10 @@ namespace WindowsMonitor.Desktop.ViewModels
                 await MetricsViewModel.InitializeAsync();
                 StartAlertPolling(settings.RefreshIntervalSeconds);
             }
+            else
+            {
+                StopAlertPolling();
+            }
         }
 
         private void StartAlertPolling(int intervalSeconds)
