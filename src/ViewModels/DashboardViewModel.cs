@@ -280,9 +280,17 @@ public partial class DashboardViewModel : ViewModelBase
 
     partial void OnSelectedServerChanged(CustomerServerInfo? value)
     {
-        // The summary line belongs to the server it was read for.
-        HostSummary = ShutdownNoticeText = ShutdownNoticeTip = string.Empty;
-        IsRebootPending = false;
+        // What is shown belongs to the server it was read for: a refresh that
+        // fails or finds no samples for the new one must not leave it on screen.
+        HostSummary = ShutdownNoticeText = ShutdownNoticeTip = ProcessesCaption = string.Empty;
+        IsRebootPending = HasDiskIo = false;
+        CurrentCpuPercent = CurrentCpuPeakPercent = CurrentMemoryPercent = CurrentMemoryPeakPercent = 0;
+        CurrentMemoryUsed = CurrentMemoryTotal = "0 GB";
+        foreach (var shown in new System.Collections.IList[] { TopProcesses, RecentEvents, Certificates, Checks, DiskMetrics, NetworkAdapters,
+                     CpuDataPoints, MemoryDataPoints, CpuPeakDataPoints, MemoryPeakDataPoints, NetworkReceivedPoints, NetworkSentPoints, DiskLatencyPoints })
+        {
+            shown.Clear();
+        }
         if (value != null)
         {
             _ = SaveSelectedServerAsync(value.Id);

@@ -76,9 +76,9 @@ public class MetricsTests
     public async Task A_section_the_hub_fails_stays_empty_while_the_others_show()
     {
         using var config = new TempConfig();
-        // CON-APP02's processes and CON-WEB01's summary answer 500.
-        await using var hub = await TestHub.StartFailingAsync(config, "/api/servers/3/processes", "/api/servers/1");
-        var vm = await StartAsync(hub.Url, 3, new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" });
+        // CON-APP02's processes, CON-WEB01's summary and FAB-FS01's metrics answer 500.
+        await using var hub = await TestHub.StartFailingAsync(config, "/api/servers/3/processes", "/api/servers/1", "/api/servers/4/metrics");
+        var vm = await StartAsync(hub.Url, 3, new CustomerProfile { Name = "Contoso", ApiKey = "contoso-key" }, new CustomerProfile { Name = "Fabrikam", ApiKey = "fabrikam-key" });
 
         Assert.Equal(3, vm.SelectedServer!.Id);
         Assert.Empty(vm.TopProcesses);
@@ -93,5 +93,11 @@ public class MetricsTests
         for (var i = 0; i < 200 && vm.Checks.FirstOrDefault()?.Name != "IIS application pools"; i++) await Task.Delay(10);
         Assert.Equal("16 GB", vm.CurrentMemoryTotal);
         Assert.Equal("", vm.HostSummary);
+
+        // FAB-FS01 shows the failure and nothing of CON-WEB01.
+        vm.SelectedServer = vm.Servers.Single(s => s.Id == 4);
+        for (var i = 0; i < 200 && vm.ErrorMessage == null; i++) await Task.Delay(10);
+        Assert.StartsWith("Failed to refresh data: This section could not be read", vm.ErrorMessage);
+        Assert.Equal(("0 GB", 0, 0, 0), (vm.CurrentMemoryTotal, vm.CpuDataPoints.Count, vm.Checks.Count, vm.DiskMetrics.Count));
     }
 }
