@@ -68,15 +68,16 @@ public class AlertService
                 var alerts = await apiClient.GetAlertsAsync(profile.Credential);
                 foreach (var a in alerts) { a.ProfileId = profile.Id; a.ProfileName = profile.CustomerNameFor(a.CustomerName); }
 
-                List<ServerAlertRule> rules;
+                List<ServerAlertRule>? rules;
+                string? error = null;
                 try
                 {
                     rules = await apiClient.GetAlertRulesAsync(profile.Credential);
                     foreach (var r in rules) r.ProfileName = profile.CustomerNameFor(r.CustomerName);
                 }
-                catch (HttpRequestException) { rules = new(); }
+                catch (HttpRequestException ex) { rules = null; error = "Alert rules: " + ex.Message; } // the known rules stay
 
-                return (profile.Id, alerts, rules, Error: (string?)null);
+                return (profile.Id, alerts, rules, Error: error);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
             {
@@ -99,7 +100,8 @@ public class AlertService
             foreach (var (profileId, alerts, rules, error) in fetches)
             {
                 if (error != null) errors[profileId] = error;
-                else { alertsByProfile[profileId] = alerts!; rulesByProfile[profileId] = rules!; }
+                if (alerts != null) alertsByProfile[profileId] = alerts;
+                if (rules != null) rulesByProfile[profileId] = rules;
             }
             _alertsByProfile = alertsByProfile;
             _rulesByProfile = rulesByProfile;

@@ -87,4 +87,19 @@ public class AlertsTests
         Assert.Equal([3L, 7, 8], announced.Select(e => e.Id));
         Assert.All(announced, e => Assert.Equal(c.Id, e.ProfileId));
     }
+
+    [Fact]
+    public async Task Rules_that_cannot_be_read_are_reported_while_the_alerts_still_show()
+    {
+        using var config = new TempConfig();
+        await using var hub = await TestHub.StartFailingAsync(config, "/api/alert-rules");
+        var api = new MultiCustomerApiClient();
+        api.SetBaseUrl(hub.Url);
+        var service = new AlertService();
+
+        await service.RefreshAsync(api, [new() { Name = "Contoso", ApiKey = "contoso-key" }]);
+
+        Assert.Equal(6, service.Alerts.Count(a => a.IsFiring));
+        Assert.Equal("Alert rules: This section could not be read (500 Internal Server Error)", Assert.Single(service.Errors).Value);
+    }
 }
